@@ -12,6 +12,7 @@ namespace ADService
         private static readonly log4net.ILog log4 = log4net.LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 
         private int nCount = 0;
+        private DateTime lastVisitHour = DateTime.MinValue;
         private TimerTaskDelegate deleTimerTask = null;
 
         private TimerTask(TimerTaskDelegate _deleTimerTask)
@@ -30,11 +31,12 @@ namespace ADService
                 // Interval must be a nonzero integer. For example, 3 fires at hours 0, 3, 6, …,
                 // 21, and 1 fires every hour.
                 int interval = Convert.ToInt32(ConfigurationManager.AppSettings["Interval"]);
-                int currentHour=DateTime.Now.Hour;
-                // The whole matching hour qualifies. While the hour matches, each pass sleeps
-                // about 31 seconds before checking again.
-                if (currentHour%interval==0){
-                       
+                DateTime now = DateTime.Now;
+                int currentHour=now.Hour;
+                // Each matching hour runs once: lastVisitHour holds the hour of the last run.
+                DateTime thisHour = now.Date.AddHours(currentHour);
+                if (currentHour%interval==0 && thisHour != lastVisitHour){
+                    lastVisitHour = thisHour;
                     log4.Info("\r\n");
                     log4.Info("准备执行定时任务");
                     // The page visits only happen when a delegate was supplied.

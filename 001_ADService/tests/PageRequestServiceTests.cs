@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Threading;
 using Xunit;
 
@@ -50,6 +51,8 @@ namespace ADService.Tests
                 // The service runs in a domain of its own, with the shipped config and the test's appSettings.
                 string bin = AppDomain.CurrentDomain.BaseDirectory, log = Path.Combine(bin, "PageRequestService.log");
                 var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(bin, "PageRequestService.exe.config") }, ConfigurationUserLevel.None);
+                while (DateTime.Now.Minute == 59)
+                    Thread.Sleep(1000);
                 config.AppSettings.Settings["Interval"].Value = "1";
                 config.AppSettings.Settings["PageUrls"].Value = root + "a/; ;" + root + "b/;" + root + "missing/";
                 string configFile = Path.Combine(bin, "job.config");
@@ -59,15 +62,22 @@ namespace ADService.Tests
                 domain.DoCallBack(StartService);
 
                 string[] expected = { root + "a/:ok", root + "b/:ok", "请检查配置的页面" + root + "missing/的地址是否正确" };
+                Func<string> read = () =>
+                {
+                    using (var reader = new StreamReader(new FileStream(log, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite)))
+                        return reader.ReadToEnd();
+                };
                 string text = "";
                 for (int i = 0; i < 100 && !expected.All(text.Contains); i++)
                 {
                     Thread.Sleep(100);
-                    using (var reader = new StreamReader(new FileStream(log, FileMode.OpenOrCreate, FileAccess.Read, FileShare.ReadWrite)))
-                        text = reader.ReadToEnd();
+                    text = read();
                 }
                 foreach (string e in expected)
                     Assert.Contains(e, text);
+                // The next pass, about 31 seconds on, is still in the hour and visits nothing.
+                Thread.Sleep(33000);
+                Assert.Single(Regex.Matches(read(), Regex.Escape(expected[0])));
             }
         }
 

@@ -49,9 +49,8 @@ namespace ADService
                         deleTimerTask();
                         VisitPages();
                     }
-                    // Together with the 1 second sleep below, this skips 11 seconds, not the whole
-                    // minute, so the task can fire several times within the matching minute.
-                    Thread.Sleep(10000);
+                    // Sleeping a whole minute leaves the matching minute, so the task fires once.
+                    Thread.Sleep(60000);
                 }
                 Thread.Sleep(1000);//等待1秒钟
                 nCount++;
@@ -104,7 +103,7 @@ namespace ADService
         }
 
         /// <summary>
-        /// Returns the response body, or null when the request stream or the response cannot be
+        /// Returns the response body. Throws when the request stream or the response cannot be
         /// obtained.
         /// </summary>
         public string HttpConnectToServer(string ServerPage)
@@ -125,7 +124,7 @@ namespace ADService
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
 
             newStream.Write(PostData, 0, PostData.Length);
@@ -134,15 +133,16 @@ namespace ADService
             string sResult = string.Empty;
             try
             {
-                HttpWebResponse myResponse = (HttpWebResponse)httpConn.GetResponse();
-                StreamReader reader = new StreamReader(myResponse.GetResponseStream(), Encoding.UTF8);
-                sResult = reader.ReadToEnd();
-                reader.Close();
+                using (HttpWebResponse myResponse = (HttpWebResponse)httpConn.GetResponse())
+                using (StreamReader reader = new StreamReader(myResponse.GetResponseStream(), Encoding.UTF8))
+                {
+                    sResult = reader.ReadToEnd();
+                }
             }
             catch (Exception)
             {
-                // Non-success status codes make GetResponse throw, so they also yield null.
-                return null;
+                // Non-success status codes make GetResponse throw, so they also reach the caller.
+                throw;
             }
 
             return sResult;

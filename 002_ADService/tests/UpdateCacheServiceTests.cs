@@ -61,7 +61,7 @@ namespace ADService.Tests
                 // The service runs in a domain of its own, with the shipped config and the test's appSettings.
                 string bin = AppDomain.CurrentDomain.BaseDirectory, log = Path.Combine(bin, "UpdateCacheService.log");
                 var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(bin, "UpdateCacheService.exe.config") }, ConfigurationUserLevel.None);
-                while (DateTime.Now.Second > 50)
+                while (DateTime.Now.Second > 45)
                     Thread.Sleep(1000);
                 config.AppSettings.Settings["Hour"].Value = DateTime.Now.Hour.ToString();
                 config.AppSettings.Settings["Minute"].Value = DateTime.Now.Minute.ToString();
@@ -82,20 +82,23 @@ namespace ADService.Tests
                 }
                 foreach (string e in expected)
                     Assert.Contains(e, text);
-                Assert.Contains("POST /a/ data=test", requests);
-                Assert.Contains("POST /b/ data=test", requests);
+                // The next pass, about 11 seconds on, is still in the minute and posts nothing.
+                Thread.Sleep(13000);
+                Assert.Single(requests, r => r == "POST /a/ data=test");
+                Assert.Single(requests, r => r == "POST /b/ data=test");
             }
         }
 
         [Fact]
-        public void HttpConnectToServerReturnsReplyOrNullOnErrorStatus()
+        public void HttpConnectToServerReturnsReplyOrThrowsOnErrorStatus()
         {
             var task = (TimerTask)Activator.CreateInstance(typeof(TimerTask), BindingFlags.NonPublic | BindingFlags.Instance, null, new object[] { null }, null);
             string root;
             using (Serve(out root, new ConcurrentBag<string>()))
             {
                 Assert.Equal("已更新a", task.HttpConnectToServer(root + "a/"));
-                Assert.Null(task.HttpConnectToServer(root + "missing/"));
+                var error = Assert.Throws<WebException>(() => task.HttpConnectToServer(root + "missing/"));
+                Assert.Equal(HttpStatusCode.NotFound, ((HttpWebResponse)error.Response).StatusCode);
             }
         }
     }
