@@ -49,7 +49,7 @@ namespace ADService.Tests
             using (Serve(out root))
             {
                 // The service runs in a domain of its own, with the shipped config and the test's appSettings.
-                string bin = AppDomain.CurrentDomain.BaseDirectory, log = Path.Combine(bin, "PageRequestService.log");
+                string bin = Path.GetDirectoryName(typeof(PageRequestServiceTests).Assembly.Location), log = Path.Combine(bin, "PageRequestService.log");
                 var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(bin, "PageRequestService.exe.config") }, ConfigurationUserLevel.None);
                 while (DateTime.Now.Minute == 59)
                     Thread.Sleep(1000);

@@ -59,7 +59,7 @@ namespace ADService.Tests
             using (Serve(out root, requests))
             {
                 // The service runs in a domain of its own, with the shipped config and the test's appSettings.
-                string bin = AppDomain.CurrentDomain.BaseDirectory, log = Path.Combine(bin, "UpdateCacheService.log");
+                string bin = Path.GetDirectoryName(typeof(UpdateCacheServiceTests).Assembly.Location), log = Path.Combine(bin, "UpdateCacheService.log");
                 var config = ConfigurationManager.OpenMappedExeConfiguration(new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(bin, "UpdateCacheService.exe.config") }, ConfigurationUserLevel.None);
                 while (DateTime.Now.Second > 45)
                     Thread.Sleep(1000);
