@@ -66,10 +66,10 @@ namespace ADService
         //对外公开的创建定时任务线程方法
         public static Thread CreateTimerTaskThread(TimerTaskDelegate _deleTimerTask)
         {
-            TimerTask tmpTT = new TimerTask(_deleTimerTask);//创建执行定时任务的实例
+            TimerTask timerTask = new TimerTask(_deleTimerTask);//创建执行定时任务的实例
 
             //创建执行线程
-            Thread tmpThread = new Thread(new ThreadStart(tmpTT.Start));
+            Thread tmpThread = new Thread(new ThreadStart(timerTask.Start));
             return tmpThread;
         }
 

@@ -56,8 +56,8 @@ namespace ADService
         public void ExecuteTimerTask()
         {
             //开启执行定时任务的线程
-            TimerTaskDelegate devTimerTask = new TimerTaskDelegate(SpaceTask);
-            Thread timertaskThread = TimerTask.CreateTimerTaskThread(devTimerTask);
+            TimerTaskDelegate deleTimerTask = new TimerTaskDelegate(SpaceTask);
+            Thread timertaskThread = TimerTask.CreateTimerTaskThread(deleTimerTask);
             // A background thread does not keep the process alive after the service stops.
             timertaskThread.IsBackground = true;
             timertaskThread.Start();
